@@ -535,8 +535,12 @@ namespace WindowRecess
 				try
 				{
 					// This ends the play thread's own message loop, not the tray's. The
-					// bookkeeping is then marshalled back to the UI thread.
-					Application.ExitThread();
+					// bookkeeping is then marshalled back to the UI thread. Away from Windows,
+					// Mono posts the quit of a thread without a loop to the tray's loop instead.
+					if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+					{
+						Application.ExitThread();
+					}
 				}
 				catch (Exception e2)
 				{
@@ -776,13 +780,6 @@ namespace WindowRecess {
         Skip,
         Prop,
         Actor
-    }
-
-    public enum AutostartMark
-    {
-        None,
-        Pending,
-        Done
     }
 
     public enum Scene
