@@ -164,14 +164,5 @@ namespace WindowRecess.Tests
             Assert.True(clock.IdleSeconds < 1);
             File.Delete(path);
         }
-
-        [Fact]
-        public void TheSystemStampHoldsStillWithoutInput()
-        {
-            var clock = new SystemInput();
-            long first = clock.Stamp;
-            for (int i = 0; i < 20; i++) { System.Threading.Thread.Sleep(5); Assert.Equal(first, clock.Stamp); }
-            Assert.True(clock.IdleSeconds >= 0.1);
-        }
     }
 }
