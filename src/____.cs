@@ -228,9 +228,12 @@ namespace WindowRecess
 
 		public void Dispose()
 		{
-			// Hiding happens on every call; the disposed flag only keeps the surface and bitmap
-			// from being freed twice.
-			Hide();
+			// Hiding happens on every call until the window is gone; the disposed flag only keeps
+			// the surface and bitmap from being freed twice.
+			if (!window.IsDisposed)
+			{
+				Hide();
+			}
 			object lockObject = guard;
 			bool lockTaken = false;
 			try

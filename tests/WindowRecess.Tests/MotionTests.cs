@@ -150,5 +150,14 @@ namespace WindowRecess.Tests
             }
             Assert.True(swungBack);
         }
+
+        [Fact]
+        public void ATiltPictureMayBeDisposedTwice()
+        {
+            var frame = new Rectangle(100, 100, 600, 400);
+            var sprite = new TiltSprite(new WinShot { Hwnd = 0x2010, Rect = frame, Frame = frame }, new Rectangle(0, 0, 1280, 1024));
+            sprite.Dispose();
+            sprite.Dispose();
+        }
     }
 }
