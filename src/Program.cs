@@ -26,7 +26,6 @@ namespace WindowRecess
             AutostartDefault.Apply(settings, AutostartDefault.RealApp(options),
                 AutostartDefault.InTemp(exe, AutostartDefault.TempDirs()), Autostart.HasValue,
                 () => Autostart.Set(exe, true));
-            if (!File.Exists(settings.FilePath)) settings.Save();
             Application.Run(new TrayApp(settings, options));
             return 0;
         }

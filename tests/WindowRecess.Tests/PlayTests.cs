@@ -72,7 +72,6 @@ namespace WindowRecess.Tests
                 Assert.True(app.WaitFor("play start", 20));
                 File.WriteAllText(app.At("desktop.txt"), App.Desktop.Replace("100,100,600,400", "120,100,600,400"));
                 Assert.True(app.WaitFor("end reason=Changed", 5));
-                Assert.True(app.WaitFor("end reason=Changed", 5));
                 app.Exit(15);
                 Assert.Equal(2, Lines(app.Log).Count(l => l.Contains("play start")));
             }
