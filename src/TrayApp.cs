@@ -1,4 +1,3 @@
-#pragma warning disable 0168, 0219
 using System;
 using System.Diagnostics;
 using System.Drawing;
@@ -12,7 +11,7 @@ using System.Windows.Forms;
 
 namespace WindowRecess
 {
-	internal sealed class TiltSprite : System.IDisposable
+	internal sealed class TiltSprite : IDisposable
 	{
 		private readonly Rectangle frame;
 
@@ -65,8 +64,7 @@ namespace WindowRecess
 			// Grows the frame by 4.5% of the other side plus 4 px so the tilted corners stay
 			// inside the surface, then clips it to the stage. For an 800x600 frame that is 31 px
 			// left and right and 40 px top and bottom.
-			Rectangle rectangle = Rectangle.Inflate(frame, (int)((double)frame.Height * 0.045) + 4, (int)((double)frame.Width * 0.045) + 4);
-			area = Rectangle.Intersect(rectangle, stageOnScreen);
+			area = Rectangle.Intersect(Rectangle.Inflate(frame, (int)(frame.Height * 0.045) + 4, (int)(frame.Width * 0.045) + 4), stageOnScreen);
 			window.Bounds = area;
 			GC.KeepAlive(window.Handle);
 
@@ -78,9 +76,8 @@ namespace WindowRecess
 			try
 			{
 				Bitmap bitmap = new Bitmap(sourceRect.Width, sourceRect.Height, PixelFormat.Format32bppRgb);
-				Graphics graphics = Graphics.FromImage(bitmap);
 				bool printed;
-				try
+				using (Graphics graphics = Graphics.FromImage(bitmap))
 				{
 					IntPtr hdc = graphics.GetHdc();
 					try
@@ -93,13 +90,6 @@ namespace WindowRecess
 						graphics.ReleaseHdc(hdc);
 					}
 				}
-				finally
-				{
-					if (graphics != null)
-					{
-						graphics.Dispose();
-					}
-				}
 				// A failed capture, or one whose 81 samples share a single colour, counts as a
 				// failure, so a blank window is never animated.
 				if (!printed || Blank(bitmap, sourceFrame))
@@ -108,11 +98,8 @@ namespace WindowRecess
 					failed = true;
 					return;
 				}
-				object lockObject = guard;
-				bool lockTaken = false;
-				try
+				lock (guard)
 				{
-					Monitor.Enter(lockObject, ref lockTaken);
 					// Dispose may have run on another thread during the capture. The check sits
 					// under the lock so a fresh bitmap is never attached to a disposed sprite.
 					if (disposed)
@@ -124,13 +111,6 @@ namespace WindowRecess
 					shot = bitmap;
 					Draw(angle);
 					ready = true;
-				}
-				finally
-				{
-					if (lockTaken)
-					{
-						Monitor.Exit(lockObject);
-					}
 				}
 			}
 			catch (Exception)
@@ -147,8 +127,8 @@ namespace WindowRecess
 			// has no alpha channel.
 			for (int i = 0; i < 81; i++)
 			{
-				int x = part.X + (int)((double)part.Width * ((double)(i % 9) + 0.5) / 9.0);
-				int y = part.Y + (int)((double)part.Height * ((double)(i / 9) + 0.5) / 9.0);
+				int x = part.X + (int)(part.Width * (i % 9 + 0.5) / 9.0);
+				int y = part.Y + (int)(part.Height * (i / 9 + 0.5) / 9.0);
 				int color = b.GetPixel(Math.Min(b.Width - 1, x), Math.Min(b.Height - 1, y)).ToArgb() & 0xFFFFFF;
 				if (i == 0)
 				{
@@ -164,21 +144,11 @@ namespace WindowRecess
 
 		public void Draw(double angle)
 		{
-			object lockObject = guard;
-			bool lockTaken = false;
-			try
+			lock (guard)
 			{
-				Monitor.Enter(lockObject, ref lockTaken);
 				if (!disposed && shot != null)
 				{
 					Paint(angle);
-				}
-			}
-			finally
-			{
-				if (lockTaken)
-				{
-					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -201,12 +171,12 @@ namespace WindowRecess
 			graphics.CompositingMode = CompositingMode.SourceOver;
 			// Above 2.5 million pixels, speed wins over smoothing. 1920x1300 is 2,496,000 and
 			// stays bilinear; 2560x1440 is 3,686,400 and uses nearest neighbour.
-			bool large = (long)frame.Width * (long)frame.Height > 2500000;
+			bool large = (long)frame.Width * frame.Height > 2500000;
 			graphics.InterpolationMode = (large ? InterpolationMode.NearestNeighbor : InterpolationMode.Bilinear);
 			graphics.PixelOffsetMode = PixelOffsetMode.Half;
 			graphics.TranslateTransform(centerX, centerY);
 			graphics.RotateTransform((float)angle);
-			graphics.DrawImage(shot, new RectangleF((float)(-frame.Width) / 2f, (float)(-frame.Height) / 2f, frame.Width, frame.Height), sourceFrame, GraphicsUnit.Pixel);
+			graphics.DrawImage(shot, new RectangleF(-frame.Width / 2f, -frame.Height / 2f, frame.Width, frame.Height), sourceFrame, GraphicsUnit.Pixel);
 			graphics.ResetTransform();
 		}
 
@@ -223,7 +193,7 @@ namespace WindowRecess
 
 		public void Hide()
 		{
-			Native.ShowWindow(window.Handle, 0);
+			Native.ShowWindow(window.Handle, Native.SW_HIDE);
 		}
 
 		public void Dispose()
@@ -234,11 +204,8 @@ namespace WindowRecess
 			{
 				Hide();
 			}
-			object lockObject = guard;
-			bool lockTaken = false;
-			try
+			lock (guard)
 			{
-				Monitor.Enter(lockObject, ref lockTaken);
 				if (disposed)
 				{
 					return;
@@ -250,13 +217,6 @@ namespace WindowRecess
 				{
 					shot.Dispose();
 					shot = null;
-				}
-			}
-			finally
-			{
-				if (lockTaken)
-				{
-					Monitor.Exit(lockObject);
 				}
 			}
 			window.Close();
