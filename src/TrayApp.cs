@@ -237,18 +237,17 @@ namespace WindowRecess
 				// two resume events.
 				if (m.Msg == 536)
 				{
-					long num = m.WParam.ToInt64();
-					Native.POWERBROADCAST_SETTING setting;
-					if (num == 0x8013 && m.LParam != IntPtr.Zero)
+					long powerEvent = m.WParam.ToInt64();
+					if (powerEvent == 0x8013 && m.LParam != IntPtr.Zero)
 					{
-						setting = (Native.POWERBROADCAST_SETTING)Marshal.PtrToStructure(m.LParam, typeof(Native.POWERBROADCAST_SETTING));
+						Native.POWERBROADCAST_SETTING setting = (Native.POWERBROADCAST_SETTING)Marshal.PtrToStructure(m.LParam, typeof(Native.POWERBROADCAST_SETTING));
 						if (setting.PowerSetting == Native.ConsoleDisplayState && DisplayOn != null)
 						{
 							// Any nonzero display state, dimmed included, counts as on.
 							DisplayOn(setting.Data != 0);
 						}
 					}
-					else if ((num == 18 || num == 7) && Woke != null)
+					else if ((powerEvent == 18 || powerEvent == 7) && Woke != null)
 					{
 						Woke();
 					}
@@ -321,7 +320,7 @@ namespace WindowRecess
 		{
 			this.settings = settings;
 			this.options = options;
-			clock = ((options.InputFile == null) ? ((IInputClock)new SystemInput()) : ((IInputClock)new FileInput(options.InputFile)));
+			clock = (options.InputFile == null) ? (IInputClock)new SystemInput() : new FileInput(options.InputFile);
 			// Forces handle creation so the power registration and later BeginInvoke calls have a
 			// window to target.
 			GC.KeepAlive(hub.Handle);
@@ -350,19 +349,11 @@ namespace WindowRecess
 			}
 			Microsoft.Win32.SystemEvents.SessionSwitch += OnSessionSwitch;
 			BuildMenu();
-			Bitmap bitmap = Glyphs.RenderIcon(Math.Max(16, SystemInformation.SmallIconSize.Width));
-			try
+			using (Bitmap bitmap = Glyphs.RenderIcon(Math.Max(16, SystemInformation.SmallIconSize.Width)))
 			{
 				iconHandle = bitmap.GetHicon();
 			}
-			finally
-			{
-				if (bitmap != null)
-				{
-					bitmap.Dispose();
-				}
-			}
-			tray.Icon = System.Drawing.Icon.FromHandle(iconHandle);
+			tray.Icon = Icon.FromHandle(iconHandle);
 			tray.ContextMenuStrip = menu;
 			tray.MouseClick += delegate(object sender, MouseEventArgs e)
 			{
@@ -377,7 +368,7 @@ namespace WindowRecess
 			{
 				settings.Welcomed = true;
 				settings.Save();
-				tray.ShowBalloonTip(8000, "주인 없을 때 노는 창들", settings.WaitMinutes + "분 동안 자리를 비우면 창들이 놀기 시작해요. 돌아오면 시치미를 뗍니다.", ToolTipIcon.None);
+				tray.ShowBalloonTip(8000, Name, settings.WaitMinutes + "분 동안 자리를 비우면 창들이 놀기 시작해요. 돌아오면 시치미를 뗍니다.", ToolTipIcon.None);
 			}
 			Write("start input=" + ((options.InputFile != null) ? "file" : "system"));
 			// With input from a file, ticks come every 100 ms instead of every second.
@@ -461,7 +452,7 @@ namespace WindowRecess
 				RefreshTip();
 			}
 			// IdleSeconds overrides the menu choice; 5 minutes becomes 300 s.
-			rule.Wait = ((options.IdleSeconds > 0.0) ? options.IdleSeconds : ((double)settings.WaitMinutes * 60.0));
+			rule.Wait = (options.IdleSeconds > 0.0) ? options.IdleSeconds : settings.WaitMinutes * 60.0;
 			long stamp = clock.Stamp;
 			double idle = clock.IdleSeconds;
 			if (idle < rule.WaitNow(now))
@@ -481,8 +472,7 @@ namespace WindowRecess
 		private void StartPlay(double now, bool asked, bool watched, long stamp)
 		{
 			rule.Started(now);
-			Func<Gate> gateReader = () => ReadGate(asked);
-			PlaySession session = new PlaySession(options, clock, gateReader, (options.LogFile != null) ? new Action<string>(Write) : null, stamp, watched, watched || settings.PlayHidden);
+			PlaySession session = new PlaySession(options, clock, () => ReadGate(asked), (options.LogFile != null) ? new Action<string>(Write) : null, stamp, watched, watched || settings.PlayHidden);
 			Thread thread = new Thread((ThreadStart)delegate
 			{
 				EndReason reason;
@@ -505,9 +495,9 @@ namespace WindowRecess
 						Application.ExitThread();
 					}
 				}
-				catch (Exception e2)
+				catch (Exception e)
 				{
-					Program.Log(e2);
+					Program.Log(e);
 				}
 				try
 				{
@@ -566,7 +556,7 @@ namespace WindowRecess
 			if (playThread == null)
 			{
 				rule.Preview(Now);
-				tray.ShowBalloonTip(4000, "주인 없을 때 노는 창들", "손을 떼고 3초만 기다려 보세요.", ToolTipIcon.None);
+				tray.ShowBalloonTip(4000, Name, "손을 떼고 3초만 기다려 보세요.", ToolTipIcon.None);
 			}
 		}
 
@@ -576,29 +566,19 @@ namespace WindowRecess
 			{
 				return;
 			}
-			object lockObject = logLock;
-			bool lockTaken = false;
-			try
+			lock (logLock)
 			{
-				Monitor.Enter(lockObject, ref lockTaken);
 				try
 				{
 					// Line breaks are flattened to keep one entry per line. UTF-8 without a BOM
 					// keeps appends free of stray marks. I/O failures drop the entry.
-					File.AppendAllText(options.LogFile, string.Concat(new object[] { watch.ElapsedMilliseconds, " ", line.Replace("\r", " ").Replace("\n", " "), "\r\n" }), new UTF8Encoding(false));
+					File.AppendAllText(options.LogFile, watch.ElapsedMilliseconds + " " + line.Replace("\r", " ").Replace("\n", " ") + "\r\n", new UTF8Encoding(false));
 				}
 				catch (IOException)
 				{
 				}
 				catch (UnauthorizedAccessException)
 				{
-				}
-			}
-			finally
-			{
-				if (lockTaken)
-				{
-					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -624,7 +604,7 @@ namespace WindowRecess
 
 		private void BuildMenu()
 		{
-			Item(menu.Items, "주인 없을 때 노는 창들", null).Enabled = false;
+			Item(menu.Items, Name, null).Enabled = false;
 			statusItem = Item(menu.Items, "", null);
 			statusItem.Enabled = false;
 			todayItem = Item(menu.Items, "", null);
@@ -681,7 +661,7 @@ namespace WindowRecess
 
 		private void RefreshMenu()
 		{
-			double idle = ((options.IdleSeconds > 0.0) ? options.IdleSeconds : ((double)settings.WaitMinutes * 60.0));
+			double idle = (options.IdleSeconds > 0.0) ? options.IdleSeconds : settings.WaitMinutes * 60.0;
 			statusItem.Text = ((playThread != null) ? "방금까지 놀고 있었어요" : (rule.Previewing(Now) ? "손을 떼면 3초 뒤에 놀아요" : Gates.Say(ReadGate(false), idle)));
 			todayItem.Text = settings.Today(DateTime.Today);
 			for (int i = 0; i < waitItems.Length; i++)
