@@ -131,12 +131,9 @@ namespace WindowRecess
             Thread painter = null;
             // Set only after FullSpeed(true) succeeds, so the finally never turns off what was
             // never turned on.
-            Boolean fast = false;
+            bool fast = false;
             try
             {
-                // Baselined to the stamp taken when the run was asked for.
-                long timeBase = startStamp;
-
                 // One cast per display, with the other displays passed along.
                 var areas = Areas();
                 // One census for every display, so all casts are built from the same set of
@@ -166,7 +163,7 @@ namespace WindowRecess
                 if (casts.Count == 0) { Say("end reason=Nothing"); return EndReason.Nothing; }
                 // The signature as cast. It is retaken every half second, and any difference ends
                 // the run with Changed.
-                string watched = Casting.Signature(shots, rects, scales);
+                string signature = Casting.Signature(shots, rects, scales);
 
                 // One shadow card for every stage, placed just inside the first one.
                 if (!options.NoShadows) shadowCard = new ShadowCard(
@@ -174,12 +171,12 @@ namespace WindowRecess
 
                 // Null for a plain backdrop. When the cast is limited to one process, the backdrop
                 // takes a fresh census of every process.
-                var shots2 = options.PlainBackdrop ? null
+                var backdropShots = options.PlainBackdrop ? null
                     : (options.OnlyPid != 0 ? Census.Take(0) : shots);
                 int layers = 0;
                 for (int i = 0; i < casts.Count; i++)
                 {
-                    var backdrop = shots2 == null ? null : Casting.Backdrop(shots2, casts[i].Stage);
+                    var backdrop = backdropShots == null ? null : Casting.Backdrop(backdropShots, casts[i].Stage);
                     // An empty backdrop list falls back to Census.Desktop().
                     if (backdrop != null && backdrop.Count == 0) backdrop = Census.Desktop();
                     var stage = new Stage(casts[i], scales[i], backdrop,
@@ -228,13 +225,13 @@ namespace WindowRecess
                 double nextPoll = 0.5, peek = 0;
                 Scene said = Scene.Meeting;
 
-                Boolean escaped = false;
+                bool escaped = false;
                 EndReason? result = null;
                 while (true)
                 {
                     double now = anim.Elapsed.TotalSeconds;
                     if (StopNow) { result = EndReason.Stopped; break; }
-                    if (clock.Stamp != timeBase)
+                    if (clock.Stamp != startStamp)
                     {
                         // Input before the first move ends the run early;
                         // after it the meeting freezes.
@@ -250,13 +247,13 @@ namespace WindowRecess
                         nextPoll = now + 0.5;
                         var g = gate();
                         if (g != Gate.Open) { Say("gate " + g); result = EndReason.Gate; break; }
-                        if (Casting.Signature(Census.Take(options.OnlyPid), rects, scales) != watched)
+                        if (Casting.Signature(Census.Take(options.OnlyPid), rects, scales) != signature)
                             { result = EndReason.Changed; break; }
                         // While no input has come, the current foreground
                         // window is the one a later change is measured against.
                         var owner = Native.GetForegroundWindow();
                         // The baseline stops moving once input has arrived.
-                        if (clock.Stamp == timeBase) front = owner;
+                        if (clock.Stamp == startStamp) front = owner;
                     }
                     // Past the play limit the meeting leaves.
                     if (now >= maxSeconds) { result = EndReason.Tired; break; }
@@ -295,17 +292,17 @@ namespace WindowRecess
                         if (StopNow) { result = EndReason.Stopped; break; }
                         // Input during the leave clears Tired, so the freeze below runs and
                         // reports Input.
-                        if (clock.Stamp != timeBase) { escaped = true; result = null; break; }
+                        if (clock.Stamp != startStamp) { escaped = true; result = null; break; }
                         double now = lw.Elapsed.TotalSeconds;
                         if (now >= nextPoll)
                         {
                             nextPoll = now + 0.5;
                             var g = gate();
                             if (g != Gate.Open) { Say("gate " + g); result = EndReason.Gate; break; }
-                            if (Casting.Signature(Census.Take(options.OnlyPid), rects, scales) != watched)
+                            if (Casting.Signature(Census.Take(options.OnlyPid), rects, scales) != signature)
                                 { result = EndReason.Changed; break; }
                             var owner = Native.GetForegroundWindow();
-                            if (clock.Stamp == timeBase) front = owner;
+                            if (clock.Stamp == startStamp) front = owner;
                         }
                         for (int s = 0; s < stages.Count; s++)
                             stages[s].Apply(from[s] = choreos[s].Leave(leaveFrom[s], now));
@@ -439,7 +436,7 @@ namespace WindowRecess
 
             var sw = Stopwatch.StartNew();
             bool landed = false; double pivot = 0;
-            double base_ = plan.Angle; double tilt = 0;  // the rotation the last frame drew
+            double drawn = plan.Angle; double peek = 0;  // the rotation the last frame drew
             while (!StopNow)
             {
                 double t = sw.Elapsed.TotalSeconds;
@@ -452,8 +449,8 @@ namespace WindowRecess
                         home, t, st.Info.Unit);
                     stages[s].Apply(poses);
                 }
-                // tilt is the time of the next freeze pose line, so one is logged every 0.04 s.
-                if (log != null && t >= tilt) { tilt = t + 0.04; Say("pose freeze=" + F(t) + Rects(stages)); }
+                // peek is the time of the next freeze pose line, so one is logged every 0.04 s.
+                if (log != null && t >= peek) { peek = t + 0.04; Say("pose freeze=" + F(t) + Rects(stages)); }
 
                 // The evidence lands no earlier than 0.20 s. A tilt waits for its picture until
                 // 0.35 s at most.
@@ -480,7 +477,7 @@ namespace WindowRecess
                     double swing = t - pivot;
                     double angle = Evidence.TiltAngle(plan, swing);
                     // Redrawn only when the angle changes.
-                    if (angle != base_) { sprite.Draw(angle); sprite.Present(false); base_ = angle; }
+                    if (angle != drawn) { sprite.Draw(angle); sprite.Present(false); drawn = angle; }
                     // A tilt ends 1.48 s after it lands, whatever Evidence.Length says.
                     if (swing >= 1.48) break;
                 }
