@@ -70,9 +70,9 @@ namespace WindowRecess
             "#32768" // menus
         };
 
-        const int ToolWindow = 0x00000080;
+        const int ToolWindow = Native.WS_EX_TOOLWINDOW;
         const int AppWindow = 0x00040000;
-        const int NoActivate = 0x08000000;
+        const int NoActivate = Native.WS_EX_NOACTIVATE;
 
         public static bool IsShell(string cls) { return Array.IndexOf(ShellClasses, cls ?? "") >= 0; }
 
@@ -106,8 +106,8 @@ namespace WindowRecess
         // Below this an actor is a palette or a control.
         public const int MinWidth = 160, MinHeight = 100;
         const int Caption = Native.WS_CAPTION;
-        const int ToolWindow = 0x00000080;
-        const int NoActivate = 0x08000000;
+        const int ToolWindow = Native.WS_EX_TOOLWINDOW;
+        const int NoActivate = Native.WS_EX_NOACTIVATE;
 
         // What she is, by the same rule the platform uses to build ALT+TAB
         // (AltTabRule.Shows), plus owned captioned windows that are neither
@@ -296,10 +296,10 @@ namespace WindowRecess
                         m.Home.X + (int)(m.Home.Width * (i + 0.5) / n),
                         m.Home.Y + (int)(m.Home.Height * (j + 0.5) / n));
                     if (!stage.Contains(p)) continue;
-                    bool shown = false;
+                    bool covered = false;
                     for (int k = index + 1; k < cast.Members.Count; k++)
-                        if (!cast.Members[k].Window.ClickThrough && cast.Members[k].Home.Contains(p)) { shown = true; break; }
-                    if (!shown) open++;
+                        if (!cast.Members[k].Window.ClickThrough && cast.Members[k].Home.Contains(p)) { covered = true; break; }
+                    if (!covered) open++;
                 }
             // Points off the stage also count as not visible. The result is a multiple of 1/36
             // from 0 to 1.

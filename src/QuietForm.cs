@@ -6,8 +6,6 @@ namespace WindowRecess
     // activated and stays out of the taskbar.
     sealed class QuietForm : Form
     {
-        const int WS_EX_LAYERED = 0x00080000;
-
         readonly int exStyle;
 
         public QuietForm(bool topmost)
@@ -15,7 +13,7 @@ namespace WindowRecess
             // Layered together with transparent makes the window click-through; noactivate keeps
             // clicks from focusing it.
             exStyle = Native.WS_EX_TOOLWINDOW | Native.WS_EX_TRANSPARENT | Native.WS_EX_NOACTIVATE
-                | WS_EX_LAYERED | (topmost ? Native.WS_EX_TOPMOST : 0);
+                | Native.WS_EX_LAYERED | (topmost ? Native.WS_EX_TOPMOST : 0);
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;

@@ -34,7 +34,7 @@ namespace WindowRecess
                 double d = Math.Sqrt(Math.Max(dx, 0) * Math.Max(dx, 0) + Math.Max(dy, 0) * Math.Max(dy, 0))
                     + Math.Min(Math.Max(dx, dy), 0) - corner;
                 // Full coverage inside the square, fading to zero 40 px out, which is the pad.
-                double cov = 1 - Math.Max(0.0, Math.Min(1.0, d / 40.0));
+                double cov = 1 - Math.Max(0.0, Math.Min(1.0, d / Pad));
                 // For example, 20 px out gives a coverage of 0.5 and an alpha of 150 × 0.125,
                 // which rounds to 19.
                 int a = (int)Math.Round(150 * cov * cov * cov); // cubed falloff

@@ -135,8 +135,7 @@ namespace WindowRecess
                     a++;
                 }
                 // A failed registration leaves zero, which MoveTo ignores.
-                thumbs[i] = Register(hwnd, src, m.Home,
-                    new Rectangle(m.Source.X, m.Source.Y, m.Source.Width, m.Source.Height), 255);
+                thumbs[i] = Register(hwnd, src, m.Home, m.Source, 255);
                 if (thumbs[i] != IntPtr.Zero) Registered++;
             }
             return true;
