@@ -6,8 +6,6 @@ namespace WindowRecess
     // four scenes in turn, and the ways home.
     public sealed class Choreo
     {
-        // PlaySession's FirstMove: before it nothing moves.
-        const double FirstMove = 0.25;
         // Each scene's length, and the glide into it from the one before.
         const double SceneLength = 8, Glide = 2;
         // A freeze has everyone home by then.
@@ -32,7 +30,8 @@ namespace WindowRecess
         const double Walk = 2.0;
         public double LeaveLength { get { return Walk + 0.5; } }
 
-        public static double Warp(double seconds) { return Math.Max(0, seconds - FirstMove); }
+        // Nothing moves before the play's first move.
+        public static double Warp(double seconds) { return Math.Max(0, seconds - PlaySession.FirstMove); }
 
         public Scene SceneAt(double t) { return (Scene)((int)(t / SceneLength) % 4); }
 
@@ -100,7 +99,7 @@ namespace WindowRecess
             return size >= length ? length / 2 : Math.Max(size / 2, Math.Min(length - size / 2, c));
         }
 
-        static double Ease(double k) { return k * k * (3 - 2 * k); }
+        internal static double Ease(double k) { return k * k * (3 - 2 * k); }
 
         // The walk home after a tired play.
         public Pose[] Leave(Pose[] from, double t) { return Toward(from, Ease(Math.Min(1, t / Walk))); }

@@ -64,11 +64,11 @@ namespace WindowRecess
                     var off = new Pose(body.HomeX + plan.Dx, body.HomeY + plan.Dy, 1, 1);
                     if (t < Land) return Pose.Lerp(home, off, Hurry(t / Land));
                     k = Math.Min(1, Math.Max(0, (t - (end - 0.4)) / 0.3));
-                    return k >= 1 ? body.Home : Pose.Lerp(off, body.Home, k * k * (3 - 2 * k));
+                    return k >= 1 ? body.Home : Pose.Lerp(off, body.Home, Choreo.Ease(k));
                 case EvidenceKind.Late:
                     // Still on the way when the others are home.
                     k = Math.Min(1, t / (end - 0.1));
-                    return k >= 1 ? body.Home : Pose.Lerp(home, body.Home, k * k * (3 - 2 * k));
+                    return k >= 1 ? body.Home : Pose.Lerp(home, body.Home, Choreo.Ease(k));
                 case EvidenceKind.Twitch:
                     // Home, then a short shake that dies down.
                     if (t < Land) return Pose.Lerp(home, body.Home, Hurry(t / Land));

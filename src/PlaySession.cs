@@ -21,7 +21,7 @@ namespace WindowRecess
         public const double DefaultMaxPlay = 900;
 
         // The first move of the meeting; input before it ends the run early.
-        const double FirstMove = 0.25;
+        public const double FirstMove = 0.25;
 
         readonly Options options;
         readonly IInputClock clock;
